@@ -1,0 +1,10 @@
+using System;
+using System.Runtime.InteropServices;
+
+[ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+
+public interface PotpSrv1
+{
+    String PotpisiNals(String sMedij, String subjectCN, String microIssuerDN, String sSveZaPotpis, String sParametar5);
+	
+}
