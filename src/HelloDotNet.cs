@@ -24,6 +24,9 @@ public class HelloDotNet : PotpSrv1
 
         X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
+        RSACryptoServiceProvider rsaKey = null;
+        try
+        {
         X509Certificate2Collection certs = store.Certificates;
 
         if (certs.Count == 0)
@@ -58,7 +61,6 @@ public class HelloDotNet : PotpSrv1
         }
 
         //Get the private key used for signing
-        RSACryptoServiceProvider rsaKey = null;
 		String issuer;
 
         foreach (X509Certificate2 cert in certs)
@@ -77,7 +79,11 @@ public class HelloDotNet : PotpSrv1
 			}
 		}
 
-		store.Close();
+		}
+		finally
+		{
+			store.Close();
+		}
 
 		int startIndex = 0, hashLength;
 		String hashNToSign, result = null, sSignature, medij;
