@@ -10,7 +10,7 @@ public class HelloDotNet : PotpSrv1
     public HelloDotNet() { }
 
 
-    public String PotpisiNals(String sMedij, String subjectCN, String microIssuerDN,
+    public String PotpisiNals(String sMedij, String subjectCN, String issuerDN,
 								String sSveZaPotpis, String sParametar5)
     {
 

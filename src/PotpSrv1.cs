@@ -5,6 +5,6 @@ using System.Runtime.InteropServices;
 
 public interface PotpSrv1
 {
-    String PotpisiNals(String sMedij, String subjectCN, String microIssuerDN, String sSveZaPotpis, String sParametar5);
+    String PotpisiNals(String sMedij, String subjectCN, String issuerDN, String sSveZaPotpis, String sParametar5);
 	
 }
